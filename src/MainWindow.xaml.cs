@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
@@ -59,6 +60,7 @@ public partial class MainWindow : FluentWindow
         ConfigureTreeControls();
 
         Loaded += OnLoaded;
+        SourceInitialized += OnSourceInitialized;
         Closing += OnClosing;
         ContentRendered += OnContentRendered;
         SizeChanged += (_, e) =>
@@ -103,6 +105,24 @@ public partial class MainWindow : FluentWindow
                 ConfirmAndDeleteSelected();
                 break;
         }
+    }
+
+    private void OnSourceInitialized(object? sender, EventArgs e)
+    {
+        // A second instance posts WM_RAPIDEE_SHOWME to every top-level window before it exits, so
+        // this window listens for it once it has a handle.
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(ShowMeHook);
+    }
+
+    private nint ShowMeHook(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    {
+        if ((uint)msg != SingleInstanceService.WM_SHOWME) return 0;
+        // SC_RESTORE brings a minimized window back to its previous state, maximized included.
+        if (WindowState == WindowState.Minimized)
+            SystemCommands.RestoreWindow(this);
+        Activate();
+        handled = true;
+        return 0;
     }
 
     private void OnContentRendered(object? sender, EventArgs e)
@@ -187,7 +207,7 @@ public partial class MainWindow : FluentWindow
         if (_vm.Users.Count > 0)
         {
             comboUsers.ItemsSource = _vm.Users;
-            comboUsers.DisplayMemberPath = "FullName";
+            comboUsers.DisplayMemberPath = "DisplayName";
             comboUsers.SelectedItem = _vm.SelectedUser;
             // The handler is attached after SelectedItem is set, so the initial selection does not
             // trigger a user switch.
@@ -289,7 +309,7 @@ public partial class MainWindow : FluentWindow
     {
         // An unchanged existing value is ignored completely: no commit, no inspector refresh and
         // no refocus.
-        if (e.Origin == InlineEditOrigin.ExistingValue && e.NewText == e.OriginalText)
+        if (e.Origin == InlineEditOrigin.ExistingItem && e.NewText == e.OriginalText)
             return;
 
         var treeViewModel = e.TreeViewModel;
@@ -823,7 +843,7 @@ public partial class MainWindow : FluentWindow
 
         if (showDialog)
         {
-            var dlg = new UpdateDialog(current, cachedInfo: cachedInfo) { Owner = this };
+            var dlg = new UpdateDialog(current, initialInfo: cachedInfo) { Owner = this };
             dlg.ShowDialog();
             return;
         }

@@ -227,7 +227,7 @@ public static class CommandLineService
         store.GetValues()
             .Select(v => new EnvironmentVariable(
                 v.Name,
-                v.Kind == RegistryValueKind.ExpandString ? VariableType.Expand : VariableType.String,
+                v.Kind == RegistryValueKind.ExpandString ? VariableType.ExpandString : VariableType.String,
                 false,
                 [v.Value]))
             .ToList();

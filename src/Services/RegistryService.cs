@@ -117,7 +117,7 @@ public class RegistryService : IRegistryService, IDisposable
 
             // Raw, unexpanded text is kept so %VAR% references are written back unchanged on save.
             var value = key.GetValue(name, "", RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? "";
-            var type = kind == RegistryValueKind.ExpandString ? VariableType.Expandable : VariableType.String;
+            var type = kind == RegistryValueKind.ExpandString ? VariableType.ExpandString : VariableType.String;
 
             var variable = new EnvironmentVariable(name, type);
 

@@ -15,7 +15,7 @@ public sealed class SingleInstanceService : IDisposable
     /// <summary>
     /// The same string yields the same message id in every process, so both instances agree on it.
     /// </summary>
-    private static readonly uint WM_SHOWME = PInvoke.RegisterWindowMessage("WM_RAPIDEE_SHOWME");
+    internal static readonly uint WM_SHOWME = PInvoke.RegisterWindowMessage("WM_RAPIDEE_SHOWME");
 
     private Mutex? _mutex;
     private bool _ownsMutex;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
-using Wpf.Ui;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
@@ -16,7 +15,6 @@ using RapidEE.Helpers;
 using RapidEE.Models;
 using RapidEE.ViewModels.Verification;
 using RapidEE.Services.Verification;
-using RapidEE.Services.Validation;
 
 namespace RapidEE.ViewModels;
 
@@ -189,7 +187,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // Loaded registry data becomes the undo baseline, so the initial state is not an undoable
         // change.
-        _history.Reset(scrollToMakeSelectedVisible: true);
+        _history.Reset(markSaved: true);
     }
 
     private void InitUsers()
@@ -424,7 +422,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // A new variable gets type String. A replaced one keeps its existing type.
             var values = PasteSplitValues(parsedName, value) ?? [value];
             ActiveTree.AddOrReplaceVariable(parsedName, values,
-                existing?.VariableType ?? VariableType.String, replace: existing is not null);
+                existing?.VariableType ?? VariableType.String, replaceIfExists: existing is not null);
             return;
         }
 
@@ -652,7 +650,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         return new SelectionNotificationScope(this);
     }
 
-    public void ResetUndoBaseline() => _history.Reset(scrollToMakeSelectedVisible: false);
+    public void ResetUndoBaseline() => _history.Reset(markSaved: false);
 
     private void ReloadTrees()
     {

@@ -200,7 +200,7 @@ public partial class VariableTreeViewModel : ObservableObject, IVariableSource
             {
                 continue;
             }
-            var variable = new EnvironmentVariable(name, VariableType.String, isReadOnly: true, new[] { value });
+            var variable = new EnvironmentVariable(name, VariableType.String, readOnly: true, new[] { value });
             variable.SetSpecialHandling(_exclusions.IsSplit(name), _exclusions.IsCheck(name));
             variables.Add(variable);
         }
@@ -722,7 +722,7 @@ public partial class VariableTreeViewModel : ObservableObject, IVariableSource
     public string? CommitInlineVariableRename(EnvironmentVariable variable, string newName)
     {
         string? error = null;
-        _history.MutateInline("Inline variable rename", new InlineTarget(this, variable),
+        _history.MutateInline("Inline variable rename", new InlineTarget(this, variable, null),
             () => error = RenameVariable(variable, newName));
         return error;
     }
@@ -739,7 +739,7 @@ public partial class VariableTreeViewModel : ObservableObject, IVariableSource
             return validation;
         }
 
-        _history.MutateInlineCreated("Inline new variable name", new InlineTarget(this, variable),
+        _history.MutateInlineCreated("Inline new variable name", new InlineTarget(this, variable, null),
             new InlineTarget(this, variable, variable.Values[0]), () =>
             {
                 variable.SetName(newName);

@@ -29,7 +29,7 @@ internal sealed class VariableExpansionResolver
         {
             // Plain strings are added first so every expand string can see them, whatever their
             // position.
-            if (variable.VariableType == VariableType.RegString)
+            if (variable.VariableType == VariableType.String)
                 _systemVisible[variable.Name] = variable.CombinedValue;
         }
 
@@ -47,7 +47,7 @@ internal sealed class VariableExpansionResolver
         _userVisible = new Dictionary<string, string>(_systemVisible, StringComparer.OrdinalIgnoreCase);
         foreach (var variable in userList)
         {
-            if (variable.VariableType == VariableType.RegString)
+            if (variable.VariableType == VariableType.String)
                 _userVisible[variable.Name] = variable.CombinedValue;
         }
 

@@ -381,7 +381,7 @@ namespace RapidEE.Views.Controls
                     // An invalid name keeps the editor open. The message is shown below it and the
                     // text is selected for retyping.
                     var validation = TreeViewModel!.ValidateCreatedVariableName(variable!, textBox.Text);
-                    if (validation.IsValid)
+                    if (validation.Success)
                     {
                         CompleteEdit(cancel: false);
                     }
@@ -390,7 +390,7 @@ namespace RapidEE.Views.Controls
                         if (errorPopup?.Child is Border errorBorder &&
                             errorBorder.Child is TextBlock errorTextBlock)
                         {
-                            errorTextBlock.Text = validation.Message ?? string.Empty;
+                            errorTextBlock.Text = validation.Error ?? string.Empty;
                         }
 
                         if (errorPopup != null)

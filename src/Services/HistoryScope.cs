@@ -1,0 +1,11 @@
+namespace RapidEE.Services;
+
+/// <summary>
+/// Which tree a save covered.
+/// </summary>
+public enum HistoryScope
+{
+    System,
+    User,
+    Both
+}
