@@ -79,6 +79,7 @@ public class CommandLineTests
         _storesOpen = false;
         Assert.Equal(1, Run("-S", "-M", "P", "v"));
         Assert.Equal(0, _broadcasts);
+        Assert.Empty(_machine.Values);
 
         Assert.Equal(0, Run("-?"));
         Assert.Equal(1, _helps);

@@ -98,7 +98,7 @@ public class HistoryTests
     }
 
     [Fact]
-    public void NewVariableNameAndFirstValueEditsCoalesceIntoOneUndoStep()
+    public void InlineEditsOfANewVariableOrValueCoalesceWithItsCreation()
     {
         var trees = Create();
         var before = trees.Sys.Variables.Select(v => v.Name).ToList();
@@ -111,6 +111,17 @@ public class HistoryTests
 
         trees.History.Undo();
         Assert.Equal(before, trees.Sys.Variables.Select(v => v.Name));
+        Assert.False(trees.UndoRedo.CanUndo);
+
+        // The window's Add Value: an empty row, then its text inline.
+        var path = trees.SysVar("Path");
+        trees.Sys.SelectedVariable = path;
+        trees.Sys.AddEmptyValue();
+        trees.Sys.CommitInlineValueEdit(path, trees.Sys.SelectedValue!, @"C:\c");
+        Assert.Equal([@"C:\a", @"C:\b", @"C:\c"], Trees.Texts(path));
+
+        trees.History.Undo();
+        Assert.Equal([@"C:\a", @"C:\b"], Trees.Texts(path));
         Assert.False(trees.UndoRedo.CanUndo);
     }
 
