@@ -34,15 +34,10 @@ public sealed class UndoRedoService
         _index++;
     }
 
-    public void ReplaceCurrent(UndoSnapshot snapshot)
-    {
-        if (_index < 0)
-        {
-            Commit(snapshot);
-            return;
-        }
-        _snapshots[_index] = snapshot;
-    }
+    /// <summary>
+    /// The coordinator calls this only while there is a current step.
+    /// </summary>
+    public void ReplaceCurrent(UndoSnapshot snapshot) => _snapshots[_index] = snapshot;
 
     /// <summary>
     /// Drops the current step and everything after it; the step before becomes current. The first
