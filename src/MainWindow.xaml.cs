@@ -579,11 +579,12 @@ public partial class MainWindow : FluentWindow
             LocalizationHelper.GetString("InvariantAppTitle"),
             MessageBoxButton.YesNoCancel,
             ConfirmationDialogKind.Warning);
-        // Only Cancel aborts. No continues without saving.
+        // Cancel aborts, and so does a failed save, which leaves IsModified set. No continues
+        // without saving.
         if (result == MessageBoxResult.Cancel) return false;
         if (result == MessageBoxResult.Yes)
             _vm.Save();
-        return true;
+        return result == MessageBoxResult.No || !_vm.IsModified;
     }
 
     private MessageBoxResult ShowConfirmationDialog(
@@ -655,13 +656,15 @@ public partial class MainWindow : FluentWindow
     private void ShowFindPanel()
     {
         // Clearing the flag makes the completion handler of a close animation that is still
-        // running do nothing.
+        // running do nothing, so a panel that is still closing is opened again below.
+        var reopening = _isFindPanelClosing;
         _isFindPanelClosing = false;
 
-        if (findPanel.Visibility != Visibility.Visible)
+        if (reopening || findPanel.Visibility != Visibility.Visible)
         {
             // Measure target height from DesiredSize so we know where to animate to.
-            findPanel.Height = double.NaN; // clear any in-flight animation/local value
+            findPanel.BeginAnimation(HeightProperty, null); // clear any in-flight animation
+            findPanel.Height = double.NaN; // and any local value
             // A Hidden element still takes part in layout, so it can be measured without being
             // drawn.
             findPanel.Visibility = Visibility.Hidden;
@@ -884,15 +887,16 @@ public partial class MainWindow : FluentWindow
                 LocalizationHelper.GetString("InvariantAppTitle"),
                 MessageBoxButton.YesNoCancel,
                 ConfirmationDialogKind.Warning);
-            if (result == MessageBoxResult.Cancel)
+            // No closes without saving. Cancel keeps the window open, and so does a failed save,
+            // which leaves IsModified set.
+            if (result == MessageBoxResult.Yes)
+                _vm.Save();
+            if (result == MessageBoxResult.Cancel || (result == MessageBoxResult.Yes && _vm.IsModified))
             {
                 e.Cancel = true;
                 _verifyTimer.Start();
                 return;
             }
-            // No closes without saving. Only Cancel keeps the window open.
-            if (result == MessageBoxResult.Yes)
-                _vm.Save();
         }
 
         if (_vm.SelectedTheme == "System" && IsLoaded)

@@ -298,6 +298,11 @@ public class EnvironmentVariable : ObservableObject, ICloneable, IEquatable<Envi
 
     internal void ClearValues()
     {
+        // Clear raises Reset without old items, so the Text listeners are removed here.
+        foreach (var value in _values)
+        {
+            value.PropertyChanged -= OnValuePropertyChanged;
+        }
         _values.Clear();
     }
 

@@ -199,9 +199,9 @@ public sealed class HistoryTransactionCoordinator : IHistoryTransactions
 
     private void End(bool complete)
     {
-        // OR-ed: a completed nested scope marks the whole outer transaction complete, even if the
-        // outer scope never completes.
-        _completed |= complete;
+        // The outermost scope ends last, so its completion decides: a completed nested scope
+        // does not commit an outer transaction that failed.
+        _completed = complete;
         if (--_depth != 0)
         {
             return;

@@ -148,14 +148,15 @@ public class RegistryService : IRegistryService, IDisposable
             .Select(name => (Name: name, Kind: key.GetValueKind(name)))
             .ToList();
 
-        // Names written in this pass; existing text values not in this set are deleted afterwards.
+        // Names kept in this pass, read-only ones included though they are not written; existing
+        // text values not in this set are deleted afterwards.
         var newNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var variable in variables)
         {
+            newNames.Add(variable.Name);
             if (variable.IsReadOnly) continue;
 
-            newNames.Add(variable.Name);
             var combined = variable.GetCombinedValue();
             var registryKind = variable.GetRegistryKind();
 

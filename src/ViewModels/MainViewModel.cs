@@ -699,16 +699,16 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (oldValue is not null && IsModified)
         {
             // Without a callback the answer is false: switch without saving. Null cancels and
-            // restores the previous user.
+            // restores the previous user, and so does a failed save, which leaves IsModified set.
             var answer = ConfirmUserSwitch is { } confirm ? confirm() : false;
-            if (answer == null)
+            if (answer == true) Save();
+            if (answer == null || (answer == true && IsModified))
             {
                 _revertingUserSelection = true;
                 try { SelectedUser = oldValue; }
                 finally { _revertingUserSelection = false; }
                 return;
             }
-            if (answer == true) Save();
         }
 
         var current = UserService.GetLoggedUser();

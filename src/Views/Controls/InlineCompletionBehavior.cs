@@ -164,6 +164,9 @@ namespace RapidEE.Views.Controls
             if (s.OnLostFocus != null) tb.LostFocus -= s.OnLostFocus;
             if (s.OnSelectionChanged != null) tb.SelectionChanged -= s.OnSelectionChanged;
             if (s.OnLoaded != null) tb.Loaded -= s.OnLoaded;
+            // A refresh still queued finds the flag cleared and does nothing, so it cannot put an
+            // adorner back on the detached box.
+            s.RefreshPending = false;
             RemoveAdorner(s);
             _states.Remove(tb);
         }

@@ -707,6 +707,10 @@ namespace RapidEE.Views.Controls
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
 
+            // A drag inside the inline editor selects text there instead of moving the value.
+            if (IsEventFromTextBox(e.OriginalSource))
+                return;
+
             var startPoint = e.GetPosition(null);
             var diff = _dragStartPoint - startPoint;
 
