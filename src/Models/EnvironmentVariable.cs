@@ -152,7 +152,7 @@ public class EnvironmentVariable : ObservableObject, ICloneable, IEquatable<Envi
             // Error text comes first and special-handling text goes on the next line. Either one
             // may stand alone.
             string? errorText = HasErrors
-                ? LocalizationHelper.GetString("ErrorVariableInvalidPathOrLength", 8191)
+                ? LocalizationHelper.GetString("ErrorVariableInvalidPathOrLength", PathUtils.CmdValueLengthWarningThreshold)
                 : null;
 
             string? specialText = HasSpecialHandling ? SpecialHandlingTooltip : null;

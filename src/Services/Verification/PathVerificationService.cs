@@ -37,7 +37,7 @@ internal sealed class PathVerificationService(IPathVerificationProbe? probe = nu
             // each split path. It surfaces as OperationCanceledException.
             cancellationToken.ThrowIfCancellationRequested();
             // A combined value over 8191 characters flags the variable even if every path exists.
-            bool hasWrongPath = variable.CombinedValue.Length > 8191;
+            bool hasWrongPath = variable.CombinedValue.Length > PathUtils.CmdValueLengthWarningThreshold;
             List<ValueVerificationResult> values = new(variable.Values.Count);
             foreach (ValueVerificationInput value in variable.Values)
             {

@@ -206,8 +206,8 @@ namespace RapidEE.ViewModels{
 
                 // 8191 is the highest allowed length. For example, a combined value of 8192
                 // characters adds this error row, while one of exactly 8191 does not.
-                if(length > 8191)
-                    rows.Add(new InspectorRow { Property = L("InspectorError"), Value = LocalizationHelper.GetString("InspectorLengthExceedsLimit", length, 8191), IsError = true });
+                if(length > PathUtils.CmdValueLengthWarningThreshold)
+                    rows.Add(new InspectorRow { Property = L("InspectorError"), Value = LocalizationHelper.GetString("InspectorLengthExceedsLimit", length, PathUtils.CmdValueLengthWarningThreshold), IsError = true });
                 // No row is added when HasErrors is set but no value has a wrong path.
                 if(variable.HasErrors){
                     var wrong = variable.Values.Count(v => v.HasWrongPath);
