@@ -533,17 +533,17 @@ public partial class MainWindow : FluentWindow
 
     private void MenuBackup_Click(object s, RoutedEventArgs e)
     {
-        var d = new SaveFileDialog
+        var dialog = new SaveFileDialog
         {
             Filter = LocalizationHelper.GetString("BackupDialogFilter"),
             FileName = $"backup_{DateTime.Now.ToString("yyMMdd_HHmmss", CultureInfo.InvariantCulture)}.reg",
             Title = LocalizationHelper.GetString("BackupDialogTitle")
         };
-        if (d.ShowDialog() == true)
+        if (dialog.ShowDialog() == true)
         {
             try
             {
-                BackupService.ExportToReg(d.FileName, _vm.SysTree.GetVariablesList(), _vm.UserTree.GetVariablesList());
+                BackupService.ExportToReg(dialog.FileName, _vm.SysTree.GetVariablesList(), _vm.UserTree.GetVariablesList());
             }
             catch (Exception ex)
             {

@@ -106,8 +106,8 @@ public static class UserService
     {
         try
         {
-            using WindowsIdentity i = WindowsIdentity.GetCurrent();
-            return i.User == null ? null : LookupAccountBySid(i.User.Value);
+            using WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            return identity.User == null ? null : LookupAccountBySid(identity.User.Value);
         }
         catch (Exception ex)
         {

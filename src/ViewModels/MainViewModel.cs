@@ -428,9 +428,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // No '=' in text — use paste logic
         if (ActiveTree.SelectedVariable is not null && PasteSplitValues(
-            ActiveTree.SelectedVariable.Name, text) is { } steelValues)
+            ActiveTree.SelectedVariable.Name, text) is { } textValues)
         {
-            ActiveTree.PasteValues(steelValues);
+            ActiveTree.PasteValues(textValues);
             return;
         }
 
@@ -558,9 +558,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var app = Application.Current;
         if (app is null || !app.Dispatcher.CheckAccess()) return false;
 
-        foreach (System.Windows.Window covered in app.Windows)
+        foreach (System.Windows.Window window in app.Windows)
         {
-            if (!covered.Dispatcher.CheckAccess())
+            if (!window.Dispatcher.CheckAccess())
                 return false;
         }
 

@@ -818,7 +818,7 @@ public partial class VariableTreeViewModel : ObservableObject, IVariableSource
         foreach (var variable in Variables.Where(variable => string.Equals(variable.Name, name, StringComparison.OrdinalIgnoreCase)))
         {
             var isSplit = _exclusions.IsSplit(variable.Name);
-            var skipConversions = _exclusions.IsCheck(variable.Name);
+            var isCheck = _exclusions.IsCheck(variable.Name);
 
             // The disabled flag is the inverse of the split flag, so equality here means the
             // splitting state is changing. The combined text is re-applied under the new setting,
@@ -833,7 +833,7 @@ public partial class VariableTreeViewModel : ObservableObject, IVariableSource
                 }
             }
 
-            variable.SetSpecialHandling(isSplit, skipConversions);
+            variable.SetSpecialHandling(isSplit, isCheck);
         }
     }
 

@@ -711,8 +711,8 @@ namespace RapidEE.Views.Controls
             if (IsEventFromTextBox(e.OriginalSource))
                 return;
 
-            var startPoint = e.GetPosition(null);
-            var diff = _dragStartPoint - startPoint;
+            var currentPoint = e.GetPosition(null);
+            var diff = _dragStartPoint - currentPoint;
 
             // No drag starts until the pointer moves past the system drag threshold on either
             // axis.
@@ -814,11 +814,11 @@ namespace RapidEE.Views.Controls
                 // The owning variable is found by scanning every variable. If no variable contains
                 // the value, SelectedVariable keeps its previous value.
                 TreeViewModel.SelectedValue = value;
-                foreach (var variable2 in TreeViewModel.Variables)
+                foreach (var owner in TreeViewModel.Variables)
                 {
-                    if (variable2.Values.Any(x => x == value))
+                    if (owner.Values.Any(x => x == value))
                     {
-                        TreeViewModel.SelectedVariable = variable2;
+                        TreeViewModel.SelectedVariable = owner;
                         return;
                     }
                 }

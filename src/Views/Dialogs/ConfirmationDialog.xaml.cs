@@ -25,12 +25,12 @@ public partial class ConfirmationDialog : FluentDialogBase
 
         // The kind picks the title bar icon, its brush resource key, and the Yes button's
         // appearance.
-        var (symbol, okerBrushKey, okayButtonAppearance) = GetStyle(kind);
+        var (symbol, brushKey, okayButtonAppearance) = GetStyle(kind);
 
         titleBarIcon.Symbol = symbol;
         // A resource reference, unlike a fixed brush, lets the icon color follow theme changes
         // while the dialog is open.
-        titleBarIcon.SetResourceReference(IconElement.ForegroundProperty, okerBrushKey);
+        titleBarIcon.SetResourceReference(IconElement.ForegroundProperty, brushKey);
 
         // Pressing Escape closes the dialog, mirroring the Cancel button;
         // defaults to Cancel for a YesNoCancel dialog and No for a YesNo dialog.
