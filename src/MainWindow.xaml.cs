@@ -213,8 +213,7 @@ public partial class MainWindow : FluentWindow
             // trigger a user switch.
             comboUsers.SelectionChanged += (_, _) =>
             {
-                var selected = comboUsers.SelectedItem;
-                if (selected is UserInfo user)
+                if (comboUsers.SelectedItem is UserInfo user)
                 {
                     ExecuteProgrammaticTreeMutation(
                         () => _vm.SelectedUser = user,

@@ -764,7 +764,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
            && ActiveTree.SelectedVariable is { IsReadOnly: false };
 
     private bool CanAddVariable
-        => ActiveTree is { IsReadOnly: false } tree;
+        => ActiveTree is { IsReadOnly: false };
 
     private bool CanSave => IsModified;
 

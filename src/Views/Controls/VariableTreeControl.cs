@@ -197,7 +197,7 @@ namespace RapidEE.Views.Controls
 
             // The editor is placed in the same panel as the TextBlock. If the TextBlock's parent
             // is not a Panel, no edit starts.
-            var parent = textBlock?.Parent as Panel;
+            var parent = textBlock.Parent as Panel;
             if (parent == null)
                 return;
 
@@ -208,7 +208,7 @@ namespace RapidEE.Views.Controls
             var originalText = isValue ? value!.Text : variable!.Name;
 
             // Hide the TextBlock
-            var blockHeight = textBlock!.ActualHeight + 4;
+            var blockHeight = textBlock.ActualHeight + 4;
             var textBlockIndex = parent.Children.IndexOf(textBlock);
             textBlock.Visibility = Visibility.Collapsed;
 

@@ -142,19 +142,15 @@ namespace RapidEE.ViewModels{
             var variable = tree.SelectedVariable;
             if(variable is null) return rows;
 
-            // RULE: This is a READ-ONLY inspector. For a single selected value
-            // OR a selected variable it displays general facts only. It does NOT
-            // perform any editing (no resize inputs, value overrides, or other
-            // input controls) and does NOT change the global application state.
             var selectedValue = tree.SelectedValue;
             if(selectedValue is not null){
                 // Only for a selected value → display general information about this exact value
 
-                // 1. Variable General info
+                // Variable general info
                 rows.Add(new InspectorRow { Property = L("InspectorVariable"), Value = variable.Name });
                 rows.Add(BuildTypeRow(variable));
 
-                // 2. Value specific info
+                // Value specific info
                 rows.Add(new InspectorRow { Property = L("InspectorValue"), Value = selectedValue.Text });
 
                 // Only REG_EXPAND_SZ values are expanded. For any other type, resolved stays null
